@@ -8,18 +8,14 @@ namespace SiemCorrelationEngine
     /// Each field's offset equals the previous offset plus its size: 4-byte int, then 32, 32 and 64
     /// bytes, so one record takes 132 bytes.
     /// </summary>
-    [StructLayout(LayoutKind.Explicit)]
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct RogueMmStruct
     {
-        [FieldOffset(0)]
         public int Frequency;
-        [FieldOffset(4)]
         [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.U1, SizeConst = 32)]
         public byte[] ApIp;
-        [FieldOffset(36)]
         [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.U1, SizeConst = 32)]
         public byte[] RogueMac;
-        [FieldOffset(68)]
         [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.U1, SizeConst = 64)]
         public byte[] RogueSsid;
     }

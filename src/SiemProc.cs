@@ -48,7 +48,7 @@ namespace SiemCorrelationEngine
                 0,
                 VersionCode.V2,
                 new IPEndPoint(IPAddress.Parse(Singleton<AppConfiguration>.Instance.SnmpHost), 162),
-                new OctetString(Singleton<AppConfiguration>.Instance.SnmpHost),
+                new OctetString(Singleton<AppConfiguration>.Instance.SnmpCommunity),
                 new ObjectIdentifier(new uint[] { 1, 3, 6, 1, 4, 1, 9746, 10252, 900, 0, Convert.ToUInt32(trapId) }),
                 ToDosDateTime(System.DateTime.Now),
                 m_bindings);

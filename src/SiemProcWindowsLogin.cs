@@ -37,16 +37,6 @@ namespace SiemCorrelationEngine
         }
     }
 
-    //struct definition for shared memory file
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
-    public struct WindowsLoginMmStruct
-    {
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-        public byte[] HostIp;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-        public byte[] AttackerIp;
-    }
-
     public class SiemProcWindowsLogin : SiemProc
     {
         private string WINDOWSLOGIN_MM_NAME = InitMemoryMapFileLocation("WinLoginMM");

@@ -6,24 +6,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Formatters.Binary;
 namespace SiemCorrelationEngine
 {
-    /// <summary>
-    /// Sequential layout with Pack = 1 fixes the byte order of each shared memory record: 32 host
-    /// bytes then 32 attacker bytes, 64 bytes per record with no padding.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi, Pack = 1)]
-    public struct WlcLoginMmStruct
-    {
-        /// <summary>
-        /// ByValArray with SizeConst = 32 only holds when the array really has 32 elements, so
-        /// every assignment goes through StringToByteArray with length 32.
-        /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-        public byte[] HostIp;
-
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-        public byte[] AttackerIp;
-    }
-
     public class SiemProcWlcLogin : SiemProc
     {
         /// <summary>
