@@ -23,7 +23,7 @@ namespace Lextm.SharpSnmpLib
         /// <summary>
         /// The whole BER encoding: tag, length and content.
         /// </summary>
-        public abstract byte[] ToBytes();
+        internal abstract byte[] ToBytes();
     }
 
     public class Integer32 : SnmpData
@@ -35,7 +35,7 @@ namespace Lextm.SharpSnmpLib
             m_value = value;
         }
 
-        public override byte[] ToBytes()
+        internal override byte[] ToBytes()
         {
             return Ber.Integer(Ber.INTEGER, m_value);
         }
@@ -50,7 +50,7 @@ namespace Lextm.SharpSnmpLib
             m_value = Encoding.UTF8.GetBytes(value);
         }
 
-        public override byte[] ToBytes()
+        internal override byte[] ToBytes()
         {
             return Ber.Encode(Ber.OCTET_STRING, m_value);
         }
@@ -69,7 +69,7 @@ namespace Lextm.SharpSnmpLib
         /// The first two ids share one byte (40 * first + second); each id is written in base 128,
         /// high bit set on all but its last byte.
         /// </summary>
-        public override byte[] ToBytes()
+        internal override byte[] ToBytes()
         {
             MemoryStream content = new MemoryStream();
             for (int i = 1; i < m_ids.Length; i++)
@@ -92,18 +92,18 @@ namespace Lextm.SharpSnmpLib
 
     public class Variable
     {
+        ObjectIdentifier m_id;
+        SnmpData m_data;
+
         public Variable(ObjectIdentifier id, SnmpData data)
         {
-            Id = id;
-            Data = data;
+            m_id = id;
+            m_data = data;
         }
 
-        public ObjectIdentifier Id { get; private set; }
-        public SnmpData Data { get; private set; }
-
-        public byte[] ToBytes()
+        internal byte[] ToBytes()
         {
-            return Ber.Encode(Ber.SEQUENCE, Id.ToBytes(), Data.ToBytes());
+            return Ber.Encode(Ber.SEQUENCE, m_id.ToBytes(), m_data.ToBytes());
         }
     }
 

@@ -78,10 +78,7 @@ namespace Rebex.Net
         public void Start()
         {
             UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Any, m_port));
-            if (UdpBufferSize > 0)
-            {
-                udp.Client.ReceiveBufferSize = UdpBufferSize;
-            }
+            udp.Client.ReceiveBufferSize = UdpBufferSize;
 
             Thread thread = new Thread(() => Receive(udp));
             thread.IsBackground = true;
