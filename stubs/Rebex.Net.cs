@@ -92,7 +92,7 @@ namespace Rebex.Net
                 IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
                 string data = Encoding.UTF8.GetString(udp.Receive(ref sender));
 
-                int pri = DEFAULT_PRI;
+                int pri;
                 int end = data.IndexOf('>');
                 if (data.StartsWith("<") && end > 0 && int.TryParse(data.Substring(1, end - 1), out pri))
                 {

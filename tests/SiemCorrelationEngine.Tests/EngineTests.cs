@@ -22,9 +22,7 @@ namespace SiemCorrelationEngine.Tests
         /// </summary>
         static AppConfiguration WriteConfig(string folder)
         {
-            AppConfiguration cfg = new AppConfiguration();
-            cfg.SnmpHost = TestSupport.LOOPBACK;
-            cfg.RelayIp = TestSupport.LOOPBACK;
+            AppConfiguration cfg = TestSupport.LoopbackDefaults();
             cfg.Port = TestSupport.FreeUdpPort();
             cfg.RelayPort = TestSupport.FreeUdpPort();
             cfg.SnmpCommunity = "engine-community";

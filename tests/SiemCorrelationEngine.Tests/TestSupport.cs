@@ -17,15 +17,23 @@ namespace SiemCorrelationEngine.Tests
         public const string LOOPBACK = "127.0.0.1";
 
         /// <summary>
-        /// Puts default settings that send only to this machine into the shared instance, in one
-        /// Copy, so the defaults' 192.168.1.10 is never in force.
+        /// Default settings but for SnmpHost and RelayIp, which point at this machine.
         /// </summary>
-        public static AppConfiguration Loopback()
+        public static AppConfiguration LoopbackDefaults()
         {
             AppConfiguration cfg = new AppConfiguration();
             cfg.SnmpHost = LOOPBACK;
             cfg.RelayIp = LOOPBACK;
-            Singleton<AppConfiguration>.Instance.Copy(cfg);
+            return cfg;
+        }
+
+        /// <summary>
+        /// Puts LoopbackDefaults into the shared instance, in one Copy, so the defaults'
+        /// 192.168.1.10 is never in force.
+        /// </summary>
+        public static AppConfiguration Loopback()
+        {
+            Singleton<AppConfiguration>.Instance.Copy(LoopbackDefaults());
             Directory.CreateDirectory("C:\\siem");
             return Singleton<AppConfiguration>.Instance;
         }
