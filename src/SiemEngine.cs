@@ -231,7 +231,7 @@ namespace SiemCorrelationEngine
             try
             {
                 // The syslog text is assumed to begin with a 15-character timestamp and a space.
-                // Text after index 16 is the message, and a shorter text throws and is swallowed
+                // Text after index 16 is the message, and a shorter text throws and is logged
                 // below.
                 LogMessage log = new LogMessage(
                     args.Message.RemoteEndPoint.Address.ToString(),
@@ -245,9 +245,9 @@ namespace SiemCorrelationEngine
                 ThreadPool.QueueUserWorkItem((unused) => {SyslogClient.Send(Singleton<AppConfiguration>.Instance.RelayIp, Singleton<AppConfiguration>.Instance.RelayPort, date, log.Host, (int)args.Message.Facility, (int)args.Message.Severity, log.Message); });
                 return;
             }
-            catch
+            catch (Exception e)
             {
-                
+                Singleton<Logger>.Instance.LogInfo("Failed to handle syslog message. " + e.Message);
             }
         }
     }

@@ -55,7 +55,7 @@ namespace SiemCorrelationEngine
 		{
 			// radius failed login processing
 			// e.g. Jan 01 %SID% Sent RADIUS challenge for user id 'admin' from 192.168.1.227
-			if (log.Message.Contains("sent RADIUS challenge for user id"))
+			if (log.Message.IndexOf("sent RADIUS challenge for user id", StringComparison.OrdinalIgnoreCase) >= 0)
 			{
 				try
 				{

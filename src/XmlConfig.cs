@@ -108,25 +108,26 @@ namespace SiemCorrelationEngine
         }
 
         /// <summary>
-        /// Opens the file on its own. It throws on a missing file or bad data, and streams are left
-        /// open if that happens.
+        /// Opens the file on its own. It throws on a missing file or bad data, and the file is
+        /// closed either way.
         /// </summary>
         public static bool RetriveCfgItem<T>(string cfgFileName, string secName, out T cfgItem)
         {
-            Stream stream = File.Open(cfgFileName, FileMode.Open);
-            var reader = new XmlTextReader(stream);
-            reader.XmlResolver = null;
-            var serializer = new XmlSerializer(typeof (T));
-            reader.MoveToContent();
-            reader.ReadToDescendant(secName);
+            using (Stream stream = File.Open(cfgFileName, FileMode.Open))
+            {
+                var reader = new XmlTextReader(stream);
+                reader.XmlResolver = null;
+                var serializer = new XmlSerializer(typeof (T));
+                reader.MoveToContent();
+                reader.ReadToDescendant(secName);
 
-            string xml = reader.ReadInnerXml();
-            var stringStream = new MemoryStream(Encoding.UTF8.GetBytes(xml));
+                string xml = reader.ReadInnerXml();
+                var stringStream = new MemoryStream(Encoding.UTF8.GetBytes(xml));
 
-            var secReader = new XmlTextReader(stringStream);
-            cfgItem = (T) serializer.Deserialize(secReader);
-            secReader.Close();
-            stream.Close();
+                var secReader = new XmlTextReader(stringStream);
+                cfgItem = (T) serializer.Deserialize(secReader);
+                secReader.Close();
+            }
             return true;
         }
 

@@ -131,12 +131,17 @@ namespace SiemCorrelationEngine.Tests
             AppConfiguration cfg = TestSupport.Loopback();
             using (TrapReceiver traps = new TrapReceiver())
             {
-                Trap trap = BruteForce(new SiemProcWlcRadiusLogin(), " sent RADIUS challenge for user id 'admin' to 10.2.0.7 ", cfg.RadiusLoginThd, traps);
+                SiemProcWlcRadiusLogin detector = new SiemProcWlcRadiusLogin();
+                Trap trap = BruteForce(detector, " sent RADIUS challenge for user id 'admin' to 10.2.0.7 ", cfg.RadiusLoginThd, traps);
 
                 Assert.Equal(TrapCodes.WLC_RADIUS_LOGIN, trap.Id);
                 Assert.Equal(new object[] { HOST, "10.2.0.7", "admin" }, new[] { trap[23], trap[22], trap[24] });
                 byte[] row = TestSupport.Row("WlcRadiusMM", 96, 0);
                 Assert.Equal(new[] { HOST, "10.2.0.7", "admin" }, TestSupport.Texts(row, 32, 0, 32, 64));
+
+                // The controller's own wording, capitalised, counts the same.
+                trap = BruteForce(detector, "authmgr[1]: Sent RADIUS challenge for user id 'root' to 10.2.0.8 ", cfg.RadiusLoginThd, traps);
+                Assert.Equal(new object[] { "10.2.0.8", "root" }, new[] { trap[22], trap[24] });
             }
         }
 
