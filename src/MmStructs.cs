@@ -23,6 +23,6 @@ namespace SiemCorrelationEngine
         public byte[] DstIp;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
         [FieldOffset(128)]
-        public byte[] FiwallIp;
+        public byte[] FirewallIp;
     }
 }

@@ -27,11 +27,10 @@ namespace SiemCorrelationEngine
         {
         }
         /// <summary>
-        /// Despite its name, this returns seconds since 1970-01-01 and is used as the trap uptime.
-        /// Math.Abs keeps earlier dates positive, and Convert throws once the value passes
-        /// uint.MaxValue.
+        /// Returns seconds since 1970-01-01, which is used as the trap uptime. Math.Abs keeps
+        /// earlier dates positive, and Convert throws once the value passes uint.MaxValue.
         /// </summary>
-        private uint ToDosDateTime(DateTime dateTime)
+        private uint ToUnixSeconds(DateTime dateTime)
         {
             var startTime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             var timeSpan = (dateTime - startTime);
@@ -50,7 +49,7 @@ namespace SiemCorrelationEngine
                 new IPEndPoint(IPAddress.Parse(Singleton<AppConfiguration>.Instance.SnmpHost), 162),
                 new OctetString(Singleton<AppConfiguration>.Instance.SnmpCommunity),
                 new ObjectIdentifier(new uint[] { 1, 3, 6, 1, 4, 1, 9746, 10252, 900, 0, Convert.ToUInt32(trapId) }),
-                ToDosDateTime(System.DateTime.Now),
+                ToUnixSeconds(DateTime.Now),
                 m_bindings);
 
         }

@@ -9,14 +9,14 @@ namespace SiemCorrelationEngine
 {
     public class EthSpoofEventInfo
     {
-        public string FiwallIp { get; set; }
+        public string FirewallIp { get; set; }
         public string SourceMac { get; set; }
         public string SourceIp { get; set; }
         public string DestinationMac { get; set; }
         public string DestinationIp { get; set; }
-        public EthSpoofEventInfo(string fiwallIp, string sourceMac, string sourceIp, string destinationMac, string destinationIp)
+        public EthSpoofEventInfo(string firewallIp, string sourceMac, string sourceIp, string destinationMac, string destinationIp)
         {
-            this.FiwallIp = fiwallIp;
+            this.FirewallIp = firewallIp;
             this.SourceMac = sourceMac;
             this.SourceIp = sourceIp;
             this.DestinationMac = destinationMac;
@@ -113,7 +113,7 @@ namespace SiemCorrelationEngine
 
                 // Each field is sized 32, which equals the table size constant and matches
                 // SizeConst = 32 in EthSpoofMmStruct.
-                this.m_ethSpoofMmTable[i].FiwallIp = StringToByteArray(m_events[i].FiwallIp, ETHSPOOF_MM_ARRAY_SIZE);
+                this.m_ethSpoofMmTable[i].FirewallIp = StringToByteArray(m_events[i].FirewallIp, ETHSPOOF_MM_ARRAY_SIZE);
                 this.m_ethSpoofMmTable[i].SrcMac = StringToByteArray(m_events[i].SourceMac, ETHSPOOF_MM_ARRAY_SIZE);
                 this.m_ethSpoofMmTable[i].SrcIp = StringToByteArray(m_events[i].SourceIp, ETHSPOOF_MM_ARRAY_SIZE);
                 this.m_ethSpoofMmTable[i].DstMac = StringToByteArray(m_events[i].DestinationMac, ETHSPOOF_MM_ARRAY_SIZE);
@@ -125,7 +125,7 @@ namespace SiemCorrelationEngine
         {
             for (int i = 0; i < ETHSPOOF_MM_ARRAY_SIZE; i++)
             {
-                this.m_ethSpoofMmTable[i].FiwallIp = StringToByteArray("", ETHSPOOF_MM_ARRAY_SIZE);
+                this.m_ethSpoofMmTable[i].FirewallIp = StringToByteArray("", ETHSPOOF_MM_ARRAY_SIZE);
                 this.m_ethSpoofMmTable[i].SrcMac = StringToByteArray("", ETHSPOOF_MM_ARRAY_SIZE);
                 this.m_ethSpoofMmTable[i].SrcIp = StringToByteArray("", ETHSPOOF_MM_ARRAY_SIZE);
                 this.m_ethSpoofMmTable[i].DstMac = StringToByteArray("", ETHSPOOF_MM_ARRAY_SIZE);

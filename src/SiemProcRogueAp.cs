@@ -82,7 +82,7 @@ namespace SiemCorrelationEngine
                     int frequency = Convert.ToInt32(split[9]);
                     // The trailing newline is stripped from the SSID token because it is the last
                     // field of the line.
-                    string escapeStr = split[15].Replace("\n", "");
+                    string rogueSsid = split[15].Replace("\n", "");
 
                     // A rogue MAC already listed is not added again, but a trap is still sent for
                     // every found message.
@@ -94,7 +94,7 @@ namespace SiemCorrelationEngine
                         {
                             m_events.RemoveAt(0);
                         }
-                        m_events.Add(new RogueEventInfo(frequency, log.Host, rogueMac, escapeStr));
+                        m_events.Add(new RogueEventInfo(frequency, log.Host, rogueMac, rogueSsid));
                     }
 
                     // send TRAP
@@ -122,7 +122,7 @@ namespace SiemCorrelationEngine
 
                         new Variable(new ObjectIdentifier(
                         new uint[] { 1, 3, 6, 1, 4, 1, 9746, 10252, 900, 1, 3, 0}), 
-                        new OctetString(escapeStr))
+                        new OctetString(rogueSsid))
                     };
 
                     // The shared memory is updated after the trap, so a failing SendTrap leaves
@@ -145,7 +145,7 @@ namespace SiemCorrelationEngine
                 {
                     string[] split = log.Message.Split(' ');
                     string rogueMac = split[6];
-                    string escapeStr = split[9].Replace("\n", "");
+                    string rogueSsid = split[9].Replace("\n", "");
                     bool found = false;
                     
                     // The lost trap is sent even when the MAC was never recorded, for example when
@@ -177,7 +177,7 @@ namespace SiemCorrelationEngine
                         
                         new Variable(new ObjectIdentifier(
                         new uint[] { 1, 3, 6, 1, 4, 1, 9746, 10252, 900, 1, 3, 0}), 
-                        new OctetString(escapeStr))
+                        new OctetString(rogueSsid))
                     };
 
                     SendTrap(TrapCodes.ROGUE_AP_LOST);
