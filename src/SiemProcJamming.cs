@@ -125,7 +125,7 @@ namespace SiemCorrelationEngine
                     // stored.
                     var field = log.Message.Split(' ');
 
-                    int jammingType = Convert.ToInt32(GetJammingType(field[2]));
+                    int jammingType = GetJammingType(field[2]);
                     int frequency = Convert.ToInt32(field[7]);
                     int rssi = Convert.ToInt32(field[13]);
                     int noiseFloor = Convert.ToInt32(field[15]);

@@ -20,14 +20,8 @@ namespace SiemCorrelationEngine
             using (UdpClient udp = new UdpClient())
             {
                 byte[] buffer = Encoding.ASCII.GetBytes(data);
-                try
-                {
-                    // The send is capped at the first 1024 bytes, so longer messages are cut off.
-                    udp.Send(buffer, Math.Min(buffer.Length, 1024), host, port);
-                }
-                finally
-                {
-                }
+                // The send is capped at the first 1024 bytes, so longer messages are cut off.
+                udp.Send(buffer, Math.Min(buffer.Length, 1024), host, port);
             }
         }
     }

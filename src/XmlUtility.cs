@@ -38,9 +38,6 @@ namespace SiemCorrelationEngine
             var xmlWriter = new XmlTextWriter(ms, Encoding.UTF8);
             UTF8Encoding enc = new UTF8Encoding();
             xmlSer.Serialize(xmlWriter, obj);
-            // The writer's stream is the same stream as ms, so it is read back after
-            // serialization.
-            ms = (MemoryStream)xmlWriter.BaseStream;
             retval = enc.GetString(ms.ToArray());
             return retval.Trim();
         }
