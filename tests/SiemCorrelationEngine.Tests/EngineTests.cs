@@ -120,7 +120,6 @@ namespace SiemCorrelationEngine.Tests
             info.RedirectStandardOutput = true;
             using (Process program = Process.Start(info))
             {
-                StringBuilder output = new StringBuilder();
                 string line;
                 while ((line = program.StandardOutput.ReadLine()) != null && !line.Contains("Starting SIEM Engine V"))
                 {
